@@ -1,0 +1,93 @@
+using System;
+using System.ServiceProcess;
+using System.Configuration.Install;
+using System.ComponentModel;
+using System.Threading;
+
+#pragma warning disable 1591
+
+namespace evraLio
+{
+    /// <summary>
+    /// Carries the service's license settings into the server thread. ThreadProc runs on that
+    /// thread.
+    /// </summary>
+    public class ThreadWithState
+    {
+        private uint licenseKey_;
+        private unsafe std.NativeBlock* licenseFile_;
+        private uint numLicenses_;
+        private int port_;
+
+        public unsafe ThreadWithState(uint licenseKey, std.NativeBlock* licenseFile, uint numLicenses, int port)
+        {
+            this.licenseKey_ = licenseKey;
+            this.licenseFile_ = licenseFile;
+            this.numLicenses_ = numLicenses;
+            this.port_ = port;
+        }
+    }
+
+    public class RalveNo : ServiceBase
+    {
+        public static Mutex mutex_ = null;
+        private uint licenseKey_;
+        private unsafe std.NativeBlock* licenseFile_;
+        private uint numLicenses_;
+        private int port_;
+        private Thread licenseServerThread_;
+
+        protected override unsafe void Dispose(bool disposing)
+        { 
+            base.Dispose(disposing);
+            // The native block is freed only here, after the service itself is disposed. Destroy
+            // runs before delete, so the object is torn down before its memory is released.
+            if (licenseFile_ != null)
+            {
+                std.NativeBlock* basicXMLLicenseClass = licenseFile_;
+                std.NativeBlock.Destroy(basicXMLLicenseClass);
+                Module1.delete(basicXMLLicenseClass);
+            }            
+        }
+
+	    protected override unsafe void OnStart(string[] args)
+        {
+            // The thread gets a copy of the four values as they are at start. The pointer is
+            // copied but the native block is not, so the thread and the service share one block.
+            ThreadWithState ras = new ThreadWithState(licenseKey_, licenseFile_, numLicenses_, port_);
+            Thread licenseServerThread = new Thread(new ThreadStart(ras.ThreadProc));  
+            licenseServerThread_ = licenseServerThread;
+            licenseServerThread.Start();
+        }
+        
+        protected override void OnStop()
+        {
+            // The flag is set before raise(2), so it is already true when the signal is raised.
+            Module1.bhg = true;
+            Module1.raise(2);
+            Thread thread = licenseServerThread_;
+            if (thread != null)
+            {
+                // Waits at most 2000 ms for the thread to end on its own before it is aborted.
+                thread.Join(2000);
+            }
+            licenseServerThread_.Abort();
+            licenseServerThread_ = null;
+            // The collection and finalizer wait run only after the thread reference is cleared.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+    }
+
+    [RunInstaller(true)]
+    public class DorleVel : Installer
+    {
+        private ServiceProcessInstaller serviceProcessInstaller1;
+        private ServiceInstaller serviceInstaller1;
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+        }
+    }    
+}
