@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.ServiceProcess;
 using System.Configuration.Install;
 using System.ComponentModel;
@@ -26,6 +28,11 @@ namespace evraLio
             this.numLicenses_ = numLicenses;
             this.port_ = port;
         }
+
+        public unsafe void ThreadProc()
+        {
+            Module1.RunLicenseServer(licenseKey_, licenseFile_, numLicenses_, port_);
+        }
     }
 
     public class RalveNo : ServiceBase
@@ -36,6 +43,21 @@ namespace evraLio
         private uint numLicenses_;
         private int port_;
         private Thread licenseServerThread_;
+
+        public unsafe RalveNo()
+        {
+            ServiceName = "evraLio";
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            licenseKey_ = uint.Parse(settings["LicenseKey"]);
+            licenseFile_ = Module1.Assign((std.NativeBlock*)Module1.@new((ulong)sizeof(std.NativeBlock)), settings["LicenseFile"]);
+            numLicenses_ = uint.Parse(settings["NumLicenses"]);
+            port_ = int.Parse(settings["Port"]);
+        }
+
+        public static void Main()
+        {
+            ServiceBase.Run(new RalveNo());
+        }
 
         protected override unsafe void Dispose(bool disposing)
         { 
