@@ -4,6 +4,9 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
+// Module1.allocations counts the blocks of every test, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace evraLio.Tests
 {
     public class RalveNoTests

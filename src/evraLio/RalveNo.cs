@@ -107,6 +107,15 @@ namespace evraLio
         private ServiceProcessInstaller serviceProcessInstaller1;
         private ServiceInstaller serviceInstaller1;
 
+        public DorleVel()
+        {
+            this.serviceProcessInstaller1 = new ServiceProcessInstaller();
+            this.serviceInstaller1 = new ServiceInstaller();
+            this.serviceProcessInstaller1.Account = ServiceAccount.LocalSystem;
+            this.serviceInstaller1.ServiceName = "evraLio";
+            this.Installers.AddRange(new Installer[] { this.serviceProcessInstaller1, this.serviceInstaller1 });
+        }
+
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
