@@ -17,6 +17,12 @@ internal static unsafe class Module1
 
     private static TcpListener listener_;
 
+    static Module1()
+    {
+        // The native half's exit cleanup: closes the server's socket, as SIGINT does.
+        ModuleCleanup.ModuleUninitializer._ModuleUninitializer.AddHandler((source, arguments) => raise(2));
+    }
+
     public static void* @new(ulong size)
     {
         allocations++;
