@@ -66,9 +66,8 @@ namespace evraLio
             // runs before delete, so the object is torn down before its memory is released.
             if (licenseFile_ != null)
             {
-                std.NativeBlock* basicXMLLicenseClass = licenseFile_;
-                std.NativeBlock.Destroy(basicXMLLicenseClass);
-                Module1.delete(basicXMLLicenseClass);
+                std.NativeBlock.Destroy(licenseFile_);
+                Module1.delete(licenseFile_);
             }            
         }
 
@@ -76,10 +75,9 @@ namespace evraLio
         {
             // The thread gets a copy of the four values as they are at start. The pointer is
             // copied but the native block is not, so the thread and the service share one block.
-            ThreadWithState ras = new ThreadWithState(licenseKey_, licenseFile_, numLicenses_, port_);
-            Thread licenseServerThread = new Thread(new ThreadStart(ras.ThreadProc));  
-            licenseServerThread_ = licenseServerThread;
-            licenseServerThread.Start();
+            ThreadWithState state = new ThreadWithState(licenseKey_, licenseFile_, numLicenses_, port_);
+            licenseServerThread_ = new Thread(new ThreadStart(state.ThreadProc));
+            licenseServerThread_.Start();
         }
         
         protected override void OnStop()
@@ -87,11 +85,10 @@ namespace evraLio
             // The flag is set before raise(2), so it is already true when the signal is raised.
             Module1.bhg = true;
             Module1.raise(2);
-            Thread thread = licenseServerThread_;
-            if (thread != null)
+            if (licenseServerThread_ != null)
             {
                 // Waits at most 2000 ms for the thread to end on its own before it is aborted.
-                thread.Join(2000);
+                licenseServerThread_.Join(2000);
             }
             licenseServerThread_.Abort();
             licenseServerThread_ = null;
