@@ -64,21 +64,9 @@ namespace ModuleCleanup
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(sm_SyncRoot, ref tookLock);
-                System.Collections.IEnumerator enumerator = GetEnumerator();
-                try
+                foreach (EventHandler handler in this)
                 {
-                    while (enumerator.MoveNext())
-                    {
-                        ((EventHandler)enumerator.Current).Invoke(source, arguments);
-                    }
-                }
-                finally
-                {
-                    IDisposable disposable = enumerator as IDisposable;
-                    if (disposable != null)
-                    {
-                        disposable.Dispose();
-                    }
+                    handler(source, arguments);
                 }
             }
             finally
